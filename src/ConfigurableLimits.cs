@@ -162,6 +162,22 @@ static class BatteryConsumptionPatch
 {
     static int logged;
 
+    /// <summary>
+    /// While the game drains the local player's battery, the step runs with the drain scaled by the battery-life
+    /// multiplier, and the original amount waits in __state for the Finalizer. Recharge, the plug-in's own writes
+    /// and every other attribute leave __state non-finite, so nothing is written back.
+    /// </summary>
+    internal static void Prefix(Opsive.UltimateCharacterController.Traits.Attribute __instance, out float __state)
+    {
+        __state = float.NaN;
+        var p = GameActions.Local;
+        if (LightingTuning.ManualBatteryWrite || p == null || __instance != p.batteryAttribute || !(__instance.m_AutoUpdateAmount < 0f)) return;
+        __state = __instance.m_AutoUpdateAmount;
+        var current = __instance.Value;
+        __instance.m_AutoUpdateAmount = CommandRules.ScaleConsumption(current, current + __state, Plugin.BatteryLife.Value) - current;
+        if (logged++ < 8) Plugin.Logger.LogInfo($"Battery hook: drain {__state:0.###} -> {__instance.m_AutoUpdateAmount:0.###}, life={Plugin.BatteryLife.Value}");
+    }
+
     internal static Exception? Finalizer(Opsive.UltimateCharacterController.Traits.Attribute __instance, float __state, Exception? __exception)
     {
         // Puts back the amount held in __state only when it is finite; returning __exception

@@ -240,6 +240,70 @@ internal static class PeerCommands
         BoltConnection source = player.entity.Source ?? throw new InvalidOperationException("目标玩家连接不可用。");
         string id = Start(source, done); Send(source, $"execute|{id}|{action}|{target}|{text}");
     }
+
+    /// <summary>
+    /// Handles a chat event that may carry a peer command. Returns whether the game's chat should still show
+    /// it: only events under another key are shown.
+    /// </summary>
+    internal static bool Receive(SystemChatMessageEvent e)
+    {
+        if (e.StringKey != Key) return e.StringKey != "__DEVOUR_CONTROL_V1__";
+        try { Handle(e.RaisedBy, (e.Arguments ?? "").Split('|')); }
+        catch (Exception error) { Plugin.Logger.LogWarning("Dropped peer message: " + error.Message); }
+        return false;
+    }
+
+    private static void Handle(BoltConnection from, string[] f)
+    {
+        // A malformed message is dropped without an answer.
+        if (from == null || f.Length < 3 || f[1].Length is 0 or > 64) return;
+        string id = f[1];
+        bool fromServer = BoltNetwork.Server != null && BoltNetwork.Server.Pointer == from.Pointer;
+        if (f[0] == "result")
+        {
+            // Only the connection the request went to can complete it.
+            if (f.Length != 4 || !pending.TryGetValue(id, out Pending? p) || p.Expected.Pointer != from.Pointer) return;
+            string message = Encoding.UTF8.GetString(Convert.FromBase64String(f[3]));
+            pending.Remove(id);
+            p.Complete(f[2] == "1", message);
+            return;
+        }
+        // An id is handled once; it stays in seen for a minute.
+        if (seen.ContainsKey(id)) return;
+        seen[id] = Time.unscaledTime + 60f;
+        if (f[0] == "hello" && f[2] == "relay" && GameActions.Host)
+            Result(from, id, Plugin.AllowClientRequests.Value, Plugin.AllowClientRequests.Value ? "房主已允许代执行。" : "房主未允许客机请求。");
+        else if (f[0] == "hello" && f[2] == "owner" && fromServer)
+            Result(from, id, Plugin.AllowHost.Value, Plugin.AllowHost.Value ? "对方已安装模组并允许房主控制。" : "对方已安装模组，但未允许房主控制。");
+        else if (f[0] == "request" && f.Length == 5 && GameActions.Host)
+        {
+            // One connection's requests are at least a fifth of a second apart.
+            bool early = lastRequest.TryGetValue(from.Pointer, out float last) && Time.unscaledTime - last < .2f;
+            lastRequest[from.Pointer] = Time.unscaledTime;
+            try
+            {
+                if (early) throw new InvalidOperationException("请求过于频繁，请稍后重试。");
+                if (!Plugin.AllowClientRequests.Value) throw new InvalidOperationException("房主未允许客机请求。");
+                NolanBehaviour requester = GameActions.Players.FirstOrDefault(x => GameActions.Attached(x) && x.entity.Source != null && x.entity.Source.Pointer == from.Pointer)
+                    ?? throw new InvalidOperationException("请求玩家尚未同步。");
+                ExecuteHost(requester, f[2], f[3], f[4], (ok, text) => Result(from, id, ok, text));
+            }
+            catch (Exception error) { Result(from, id, false, error.Message); }
+        }
+        else if (f[0] == "execute" && f.Length == 5 && fromServer)
+        {
+            try
+            {
+                if (!Plugin.AllowHost.Value) throw new InvalidOperationException("已关闭房主对自身数值的修改。");
+                Validate(f[2], f[3], f[4]);
+                NolanBehaviour self = GameActions.Local;
+                if (self == null || f[3] != Target(self)) throw new InvalidOperationException("目标不是本机玩家。");
+                GameActions.ApplyOwned(self, f[2], float.Parse(f[4], CultureInfo.InvariantCulture));
+                Result(from, id, true, "目标玩家已应用：" + f[2] + " = " + f[4]);
+            }
+            catch (Exception error) { Result(from, id, false, error.Message); }
+        }
+    }
 }
 
 [HarmonyPatch(typeof(GameUI), nameof(GameUI.OnEvent), typeof(SystemChatMessageEvent))]
