@@ -15,10 +15,10 @@ using Attribute = Opsive.UltimateCharacterController.Traits.Attribute;
 /// teammate whose entity comes from the remote connection, a boss, two monsters, pickups and a chat) and
 /// Unity's part (frames, keys, typed text and clicks).
 /// </summary>
-public sealed class Host
+public sealed class Host : IDisposable
 {
     public const string Help = "key K | type TEXT | click TEXT [#N] | wait SECONDS | receive PAYLOAD ({id} = id of the last message sent) | " +
-        "fry on|off | down on|off | level | lobby | screen | state | quit";
+        "input on|off | fry on|off | down on|off | level | lobby | screen | state | quit";
     public const string Key = "__DEVOUR_CONTROL_V2__";
     public readonly BoltConnection Remote;
     public readonly Plugin Plugin = new();
@@ -38,7 +38,8 @@ public sealed class Host
         Engine.Frame();
     }
 
-    public void Quit() => Plugin.Unload();
+    /// <summary>Unloads the plug-in, as BepInEx does on quit.</summary>
+    public void Dispose() => Plugin.Unload();
 
     /// <summary>Loads a new scene: a level, or a lobby that holds only the two players.</summary>
     void Level(bool survival)
@@ -141,6 +142,7 @@ public sealed class Host
                 Chat.OnEvent(new SystemChatMessageEvent { StringKey = Key, Arguments = rest.Replace("{id}", LastSentId()), RaisedBy = Remote });
                 Engine.Frame();
                 break;
+            case "input": Local.devourInput.EnableGameplayInput(rest == "on"); Engine.Frame(); break;
             case "fry": Local.holdingUV = rest == "on"; Engine.Frame(); break;
             case "down": Teammate.crawling = rest == "on"; Engine.Frame(); break;
             case "level": case "lobby": Level(words[0] == "level"); Engine.Frame(); break;
@@ -155,7 +157,7 @@ public sealed class Host
     /// <summary>The id of the last peer message that the plug-in sent, from what Bolt printed.</summary>
     static string LastSentId()
     {
-        string line = Engine.Output.LastOrDefault(l => l.Contains("Arguments=")) ?? "";
+        string line = Engine.Output.LastOrDefault(l => l.Contains("Arguments=")) ?? "Arguments=";
         string[] fields = line[(line.IndexOf("Arguments=", StringComparison.Ordinal) + 10)..].Split('|');
         return fields.Length > 1 ? fields[1] : "";
     }

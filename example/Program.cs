@@ -4,4 +4,4 @@ var host = new Host(args.Contains("client"));
 Console.WriteLine("Ready. Commands: " + Host.Help);
 for (string line; (line = Console.ReadLine()) != null && line.Trim() != "quit";)
     if (line.Trim().Length > 0) { Console.WriteLine("> " + line); host.Run(line.Trim()); }
-host.Quit();
+host.Dispose();
