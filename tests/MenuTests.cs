@@ -11,7 +11,6 @@ public class MenuTests
 {
     internal static void Do(Host host, params string[] lines) { foreach (var line in lines) host.Run(line); }
     internal static bool Printed(string text) => Engine.Output.Any(l => l.Contains(text));
-    static (string Kind, string Text, bool Enabled) Control(string text) => Engine.Controls.First(c => c.Text == text);
 
     [Fact]
     public void LoadBindsSettingsAddsOverlayAndPatches_UnloadUnpatches()
