@@ -367,7 +367,7 @@ namespace UnityEngine
         {
             var e = Event.current;
             if (e.type == EventType.Repaint) Controls.Add((kind, text, GUI.enabled));
-            if (e.type != EventType.MouseDown || kind.StartsWith("label") || kind == "box" || kind == "slider" ||
+            if (e.type != EventType.MouseDown || !(kind == "button" || kind.StartsWith("toggle")) ||
                 (text != clickText && text != "● " + clickText) || clickSeen++ != clickIndex) return false;
             e.Use();
             ClickResult = GUI.enabled ? "clicked" : "disabled";
