@@ -125,7 +125,7 @@ public sealed class Host : IDisposable
         string rest = words.Length > 1 ? words[1] : "";
         switch (words[0])
         {
-            case "key": Engine.Press(Enum.Parse<KeyCode>(rest, true)); Engine.Frame(); break;
+            case "key" when Enum.TryParse(rest, true, out KeyCode key): Engine.Press(key); Engine.Frame(); break;
             case "type": Engine.Type(rest); Engine.Frame(); break;
             case "click":
                 int hash = rest.LastIndexOf(" #", StringComparison.Ordinal);
@@ -135,8 +135,8 @@ public sealed class Host : IDisposable
                 Console.WriteLine(Engine.ClickResult == "clicked" ? "(clicked)" : Engine.ClickResult == null ? "(no such control on screen)" : "(control is disabled)");
                 Engine.Frame();
                 break;
-            case "wait":
-                for (float t = float.Parse(rest, CultureInfo.InvariantCulture); t > 1e-4f; t -= 1f / 30f) Engine.Frame();
+            case "wait" when float.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds):
+                for (float t = seconds; t > 1e-4f; t -= 1f / 30f) Engine.Frame();
                 break;
             case "receive":
                 Chat.OnEvent(new SystemChatMessageEvent { StringKey = Key, Arguments = rest.Replace("{id}", LastSentId()), RaisedBy = Remote });

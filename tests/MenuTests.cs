@@ -18,7 +18,8 @@ public class MenuTests
         var host = new Host(false);
         Assert.Equal(KeyCode.F8, Plugin.MenuKey.Value);
         Assert.True(Plugin.UI);
-        host.Run("key F8");
+        // A mistyped key or time prints the commands instead of ending the host.
+        Do(host, "key F88", "wait x", "key F8");
         host.Local.devourInput.EnableGameplayInput(true);
         Assert.False(host.Local.devourInput.m_AllowInput);
         host.Dispose();
