@@ -19,7 +19,6 @@ public sealed class Host : IDisposable
 {
     public const string Help = "key K | type TEXT | click TEXT [#N] | wait SECONDS | receive PAYLOAD ({id} = id of the last message sent) | " +
         "input on|off | fry on|off | down on|off | level | lobby | screen | state | quit";
-    public const string Key = "__DEVOUR_CONTROL_V2__";
     public readonly BoltConnection Remote;
     public readonly Plugin Plugin = new();
     public NolanBehaviour Local, Teammate;
@@ -139,7 +138,7 @@ public sealed class Host : IDisposable
                 for (float t = seconds; t > 1e-4f; t -= 1f / 30f) Engine.Frame();
                 break;
             case "receive":
-                Chat.OnEvent(new SystemChatMessageEvent { StringKey = Key, Arguments = rest.Replace("{id}", LastSentId()), RaisedBy = Remote });
+                Chat.OnEvent(new SystemChatMessageEvent { StringKey = PeerCommands.Key, Arguments = rest.Replace("{id}", LastSentId()), RaisedBy = Remote });
                 Engine.Frame();
                 break;
             case "input": Local.devourInput.EnableGameplayInput(rest == "on"); Engine.Frame(); break;
