@@ -50,9 +50,9 @@ sealed class WorldHighlight
                 }
             }
             if ((mask & 6) != 0)
-                foreach (var gourd in UnityEngine.Object.FindObjectsOfType<GoatBehaviour>())
-                    if (gourd)
-                        Add(gourd.gameObject, 2);
+                foreach (var goat in UnityEngine.Object.FindObjectsOfType<GoatBehaviour>())
+                    if (goat)
+                        Add(goat.gameObject, 2);
             foreach (var azazel in UnityEngine.Object.FindObjectsOfType<SurvivalAzazelBehaviour>())
                 if (azazel)
                     Add(azazel.gameObject, 1);
