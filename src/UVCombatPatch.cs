@@ -7,7 +7,7 @@ namespace DevourControl;
 static class UVDamageTuning {
     internal static void Apply(float multiplier) {
         GameActions.RequireHost();
-        if (!CommandRules.TryValue("uvdamage", multiplier.ToString(System.Globalization.CultureInfo.InvariantCulture), out float value))
+        if (!CommandRules.TryValue("uvdamage", multiplier.ToString(System.Globalization.CultureInfo.InvariantCulture), out _))
             throw new InvalidOperationException("UV 伤害倍率超出范围。");
         Plugin.UVDamage.Value = multiplier;
         Plugin.Logger.LogInfo($"UV combat progress multiplier={multiplier}; host-authoritative");
