@@ -206,7 +206,7 @@ internal static class PeerCommands
         {
             // The item must be one of the known prefab keys. NumberStyles.None rejects signs,
             // spaces and separators, and the count must be from 1 to 10.
-            if (!GameActions.Items.Any(x => x.Item2 == target) || !int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out int count) || count < 1 || count > 10)
+            if (!GameActions.Items.Any(x => x.Prefab == target) || !int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out int count) || count < 1 || count > 10)
                 throw new InvalidOperationException("无效物品或数量（1–10）。");
         }
         else if (!CommandRules.TryValue(action, text, out _)) throw new InvalidOperationException("命令或数值超出允许范围。");

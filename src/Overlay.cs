@@ -529,15 +529,15 @@ public sealed class Overlay : MonoBehaviour
         Button(740f, 137f, 45f, "+", () => itemCount = Mathf.Min(10, itemCount + 1));
         Label(30f, 180f, 760f, "生成在自己前方；只使用当前游戏的网络预制体。跨地图祭品可能缺少任务数据。");
         // An empty search matches every item, since Contains with an empty string is always true.
-        var items = GameActions.Items.Where(i => (i.Item1 + i.Item2).Contains(search, StringComparison.OrdinalIgnoreCase)).ToArray();
+        var items = GameActions.Items.Where(i => (i.Name + i.Prefab).Contains(search, StringComparison.OrdinalIgnoreCase)).ToArray();
         // Items are laid out in two columns. For 5 items, (5 + 1) / 2 = 3 rows × 48 = 144 px,
         // raised to the 325 px minimum.
         itemScroll = GUI.BeginScrollView(new Rect(25f, 225f, 775f, 340f), itemScroll, new Rect(0f, 0f, 745f, Mathf.Max(325, (items.Length + 1) / 2 * 48)));
         for (int i = 0; i < items.Length; i++)
         {
             var item = items[i];
-            Button(i % 2 * 375, i / 2 * 48, 360f, item.Item1 + "  /  " + item.Item2.Replace("Survival", ""),
-                () => PeerCommands.Spawn(item.Item2, itemCount), PeerCommands.CanWorld);
+            Button(i % 2 * 375, i / 2 * 48, 360f, item.Name + "  /  " + item.Prefab.Replace("Survival", ""),
+                () => PeerCommands.Spawn(item.Prefab, itemCount), PeerCommands.CanWorld);
         }
         GUI.EndScrollView();
     }
