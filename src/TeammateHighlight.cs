@@ -28,18 +28,18 @@ sealed class TeammateHighlight {
             // Snapshot only on first sight, so later ticks never save the highlighted values as
             // originals.
             if (!saved.TryGetValue(id, out var s)) {
-                var e = p.outline ? p.outline : p.GetComponent<Outline>();
+                var outline = p.outline ? p.outline : p.GetComponent<Outline>();
                 // An outline added here is destroyed on restore instead of reverted.
-                bool added = !e;
-                if (added) e = p.gameObject.AddComponent<Outline>();
-                if (!e) continue;
-                bool wasEnabled = e.enabled;
-                if (!e.IsSetup()) e.Setup();
-                var material = e.outlineFillMaterial;
+                bool added = !outline;
+                if (added) outline = p.gameObject.AddComponent<Outline>();
+                if (!outline) continue;
+                bool wasEnabled = outline.enabled;
+                if (!outline.IsSetup()) outline.Setup();
+                var material = outline.outlineFillMaterial;
                 // -1 marks a material without the property, so neither apply nor restore touches
                 // it.
                 float distance = material && material.HasProperty(DistanceId) ? material.GetFloat(DistanceId) : -1f;
-                s = new(p, e, added, wasEnabled, e.OutlineMode, e.OutlineColor, e.OutlineWidth, material, distance);
+                s = new(p, outline, added, wasEnabled, outline.OutlineMode, outline.OutlineColor, outline.OutlineWidth, material, distance);
                 saved[id] = s;
             }
             if (!s.Outline) continue;
