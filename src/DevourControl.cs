@@ -253,29 +253,29 @@ internal static class PeerCommands
         return false;
     }
 
-    private static void Handle(BoltConnection from, string[] f)
+    private static void Handle(BoltConnection from, string[] fields)
     {
         // A malformed message is dropped without an answer.
-        if (from == null || f.Length < 3 || f[1].Length is 0 or > 64) return;
-        string id = f[1];
+        if (from == null || fields.Length < 3 || fields[1].Length is 0 or > 64) return;
+        string id = fields[1];
         bool fromServer = BoltNetwork.Server != null && BoltNetwork.Server.Pointer == from.Pointer;
-        if (f[0] == "result")
+        if (fields[0] == "result")
         {
             // Only the connection the request went to can complete it.
-            if (f.Length != 4 || !pending.TryGetValue(id, out Pending? p) || p.Expected.Pointer != from.Pointer) return;
-            string message = Encoding.UTF8.GetString(Convert.FromBase64String(f[3]));
+            if (fields.Length != 4 || !pending.TryGetValue(id, out Pending? p) || p.Expected.Pointer != from.Pointer) return;
+            string message = Encoding.UTF8.GetString(Convert.FromBase64String(fields[3]));
             pending.Remove(id);
-            p.Complete(f[2] == "1", message);
+            p.Complete(fields[2] == "1", message);
             return;
         }
         // An id is handled once; it stays in seen for a minute.
         if (seen.ContainsKey(id)) return;
         seen[id] = Time.unscaledTime + 60f;
-        if (f[0] == "hello" && f[2] == "relay" && GameActions.Host)
+        if (fields[0] == "hello" && fields[2] == "relay" && GameActions.Host)
             Result(from, id, Plugin.AllowClientRequests.Value, Plugin.AllowClientRequests.Value ? "房主已允许代执行。" : "房主未允许客机请求。");
-        else if (f[0] == "hello" && f[2] == "owner" && fromServer)
+        else if (fields[0] == "hello" && fields[2] == "owner" && fromServer)
             Result(from, id, Plugin.AllowHost.Value, Plugin.AllowHost.Value ? "对方已安装模组并允许房主控制。" : "对方已安装模组，但未允许房主控制。");
-        else if (f[0] == "request" && f.Length == 5 && GameActions.Host)
+        else if (fields[0] == "request" && fields.Length == 5 && GameActions.Host)
         {
             // One connection's requests are at least a fifth of a second apart.
             bool early = lastRequest.TryGetValue(from.Pointer, out float last) && Time.unscaledTime - last < .2f;
@@ -286,20 +286,20 @@ internal static class PeerCommands
                 if (!Plugin.AllowClientRequests.Value) throw new InvalidOperationException("房主未允许客机请求。");
                 NolanBehaviour requester = GameActions.Players.FirstOrDefault(x => GameActions.Attached(x) && x.entity.Source != null && x.entity.Source.Pointer == from.Pointer)
                     ?? throw new InvalidOperationException("请求玩家尚未同步。");
-                ExecuteHost(requester, f[2], f[3], f[4], (ok, text) => Result(from, id, ok, text));
+                ExecuteHost(requester, fields[2], fields[3], fields[4], (ok, text) => Result(from, id, ok, text));
             }
             catch (Exception error) { Result(from, id, false, error.Message); }
         }
-        else if (f[0] == "execute" && f.Length == 5 && fromServer)
+        else if (fields[0] == "execute" && fields.Length == 5 && fromServer)
         {
             try
             {
                 if (!Plugin.AllowHost.Value) throw new InvalidOperationException("已关闭房主对自身数值的修改。");
-                Validate(f[2], f[3], f[4]);
+                Validate(fields[2], fields[3], fields[4]);
                 NolanBehaviour self = GameActions.Local;
-                if (self == null || f[3] != Target(self)) throw new InvalidOperationException("目标不是本机玩家。");
-                GameActions.ApplyOwned(self, f[2], float.Parse(f[4], CultureInfo.InvariantCulture));
-                Result(from, id, true, "目标玩家已应用：" + f[2] + " = " + f[4]);
+                if (self == null || fields[3] != Target(self)) throw new InvalidOperationException("目标不是本机玩家。");
+                GameActions.ApplyOwned(self, fields[2], float.Parse(fields[4], CultureInfo.InvariantCulture));
+                Result(from, id, true, "目标玩家已应用：" + fields[2] + " = " + fields[4]);
             }
             catch (Exception error) { Result(from, id, false, error.Message); }
         }
